@@ -12,7 +12,7 @@ namespace memcached
 	/// <summary>
 	/// Exposes a GLOBAL MemcachedClient instance. It's destination is configurable via App.config.
 	/// </summary>
-	public class MemCache : ICacheAdvanced
+	public class MemCache : ICacheAdvanced, IDisposable
 	{
         /// <summary>
         /// Lazily creates the client from the configuration section on first use.

@@ -71,7 +71,7 @@ namespace memcached
 						}
 					}
 				}
-				catch (InvalidDataException)
+				catch (Exception e) when (e is InvalidDataException || e is IOException)
 				{
 					// Input that is not valid deflate data yields null instead of throwing.
 					return null;

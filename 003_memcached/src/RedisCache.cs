@@ -5,7 +5,7 @@ using ServiceStack.Redis.Support;
 
 namespace memcached
 {
-	public class RedisCache : ICacheAdvanced
+	public class RedisCache : ICacheAdvanced, IDisposable
 	{
 		#region Constants and Fields
 

@@ -540,6 +540,7 @@ namespace memcached
 		}
 
 		[ Test ]
+		[ Platform (Exclude = "Mono", Reason = "Mono's TransactionScope ignores TransactionOptions.Timeout, so the scope never aborts") ]
 		[ ExpectedException (typeof(TransactionAbortedException)) ]
 		public void TxFail ()
 		{
