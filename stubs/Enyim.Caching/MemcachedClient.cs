@@ -85,7 +85,7 @@ namespace Enyim.Caching
 
 		public bool Store(StoreMode mode, string key, object value)
 		{
-			return Store(mode == StoreMode.Add ? "add" : "set", key, value, 0, "");
+			return Store(mode, key, value, TimeSpan.Zero);
 		}
 
 		public bool Store(StoreMode mode, string key, object value, TimeSpan validFor)
