@@ -59,11 +59,20 @@ namespace memcached
 			try
 			{
 				// A failing commit aborts the transaction with that exception; operations
-				// persisted before the failure are not undone here.
+				// persisted before the failure are undone first.
 				Commit();
 			}
 			catch (Exception ex)
 			{
+				try
+				{
+					Rollback();
+				}
+				catch (Exception undo)
+				{
+					Trace.TraceError(undo.ToString());
+				}
+
 				singlePhaseEnlistment.Aborted(ex);
 				return;
 			}

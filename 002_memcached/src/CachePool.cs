@@ -112,12 +112,14 @@ namespace memcached
             if ( pool.Dequeue( out r ) ) return r;
             if ( itemReleasedEvent.SafeWaitHandle.IsClosed ) return null;
 
-            // Read and increment are separate steps, so concurrent callers can briefly exceed
-            // maxSize.
-            var mysize = Interlocked.Read( ref currentSize );
+            // Counted before the check in one step, so concurrent callers can't exceed maxSize;
+            // a caller at capacity takes its count back.
+            var mysize = Interlocked.Increment( ref currentSize ) - 1;
 
             if ( mysize >= maxSize )
             {
+                Interlocked.Decrement( ref currentSize );
+
                 // At capacity a positive timeout is required; zero or negative throws instead of
                 // failing silently.
                 if ( msTimeout < 1 ) throw new ArgumentOutOfRangeException( "msTimeout" );
@@ -130,7 +132,6 @@ namespace memcached
                 return null;
             }
 
-            Interlocked.Increment( ref currentSize );
 			System.Diagnostics.Debug.Assert( currentSize > mysize );
 
             if ( creator != null ) r = creator();

@@ -103,10 +103,8 @@ namespace memcached
 					if (new DateTime(ticksLock).AddSeconds(maxOperationTimeout) < DateTime.Now)
 					{
 						if (!client.Remove(lockKey)) Trace.TraceWarning("PerformOnce: Failed to remove stale lock item '{0}'", lockKey);
-						// Runs without re-adding the lock key, so another caller can take the lock
-						// while this runs.
-						operation();
-						return true;
+						// Takes the lock again, so of several callers that found it stale only one runs.
+						return PerformOnce(client, maxOperationTimeout, lockName, operation);
 					}
 				}
 

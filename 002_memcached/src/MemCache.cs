@@ -19,9 +19,11 @@ namespace memcached
         /// </summary>
         private void Initialize()
         {
-            Debug.Assert( client == null );
-
-            client = new MemcachedClient( "enyim.com/memcached" );
+            // Locked, so concurrent first calls create a single client.
+            lock ( this )
+            {
+                if ( client == null ) client = new MemcachedClient( "enyim.com/memcached" );
+            }
         }
 
         /// <summary>
@@ -110,9 +112,10 @@ namespace memcached
 
             if ( r == -1 )
             {
-                // it wasn't set yet (have to store as string because of Enyim's limitations)
-                this.Set( key, startAt.ToString() );
-                r = startAt; // first increment, return startAt
+                // it wasn't set yet (have to store as string because of Enyim's limitations);
+                // Add, so only one of concurrent first callers starts it and the others increment
+                if ( client.Store( StoreMode.Add, key, startAt.ToString() ) ) r = startAt; // first increment, return startAt
+                else r = client.Increment( key, 1 );
             }
 
             return r;

@@ -30,7 +30,8 @@ namespace memcached
 
             lock ( d )
             {
-                if ( d.TryGetValue( key, out value ) )
+                // An expired counter counts as missing and starts again.
+                if ( d.TryGetValue( key, out value ) && expiry[key] > DateTime.Now )
                 {
                     // Other value types are left unchanged, and the cast on return then throws.
                     if ( value is Int64 ) d[key] = 1L + (Int64)value;
@@ -59,8 +60,8 @@ namespace memcached
 
             lock ( d )
             {
-                // -1 signals a missing key.
-                if ( !d.TryGetValue( key, out value ) ) return -1;
+                // -1 signals a missing or expired key.
+                if ( !d.TryGetValue( key, out value ) || expiry[key] <= DateTime.Now ) return -1;
 
                 if ( value is Int64 ) asLong = (Int64)value;
                 else if ( value is String ) asLong = Convert.ToInt64( value );

@@ -162,10 +162,13 @@ namespace memcached
                     var mx = locks[key];
 
                     // Locks in use or awaited are kept; disposing them would break their holders.
-                    if ( mx.IsReadLockHeld || mx.IsWriteLockHeld || mx.WaitingReadCount > 0 || mx.WaitingWriteCount > 0 )
+                    // Held is only known for this thread, so a lock another thread holds is the one
+                    // this thread can't take at once.
+                    if ( mx.IsReadLockHeld || mx.IsWriteLockHeld || mx.WaitingReadCount > 0 || mx.WaitingWriteCount > 0 || !mx.TryEnterWriteLock( 0 ) )
                     {
                         continue;
                     }
+                    mx.ExitWriteLock();
 
                     // A caller that fetched this lock before removal but has not yet entered it
                     // ends up with a disposed lock.

@@ -42,18 +42,22 @@ namespace memcached
 
 			Tx.TxCacheResourceManager enlistment;
 			var id = tx.TransactionInformation.LocalIdentifier;
+			var table = _enlistments;
 			// One resource manager per transaction, keyed by its local identifier, so each
 			// transaction enlists once.
-			if (!_enlistments.TryGetValue(id, out enlistment))
+			lock (table)
 			{
-				enlistment = new Tx.TxCacheResourceManager(tx);
-				_enlistments.Add(id, enlistment);
-				// Cleanup runs on the commit or rollback thread, which may differ from the thread
-				// whose table holds the entry.
-				enlistment.OnCleanup(transId =>
+				if (!table.TryGetValue(id, out enlistment))
 				{
-					if (_enlistments != null) _enlistments.Remove(transId);
-				});
+					enlistment = new Tx.TxCacheResourceManager(tx);
+					table.Add(id, enlistment);
+					// Cleanup runs on the commit or rollback thread, which may differ from this
+					// thread, so it removes the entry from this thread's table.
+					enlistment.OnCleanup(transId =>
+					{
+						lock (table) table.Remove(transId);
+					});
+				}
 			}
 
 			return enlistment;

@@ -49,11 +49,10 @@ namespace memcached
 		{
 			try
 			{
-				// A starting value is applied only when the key is absent; the cast to uint means
-				// a negative startAt wraps to a large positive increment. Once the key exists,
-				// each call adds 1.
-				if (startAt != 0 && redis.Exists(key) == 0)
-					return redis.Increment(key, (uint)startAt);
+				// A starting value is stored only when the key is absent, in one step, so
+				// concurrent callers don't both add it. Once the key exists, each call adds 1.
+				if (startAt != 0 && redis.Add(key, startAt))
+					return startAt;
 				return redis.Increment(key, 1);
 			}
 			catch (RedisException e)
@@ -191,8 +190,8 @@ namespace memcached
 		}
 
 		/// <summary>
-		/// success stays true even when the read throws, so a miss, a type mismatch and an error
-		/// all look alike: default(T) with success set.
+		/// A miss and a type mismatch both give default(T) with success set; a server error clears
+		/// success.
 		/// </summary>
 		public T Get<T>(string key, out bool success)
 		{
@@ -212,6 +211,7 @@ namespace memcached
 			catch (RedisException e)
 			{
 				Trace.TraceError(e.Message);
+				success = false;
 			}
 			return default(T);
 		}
@@ -219,13 +219,11 @@ namespace memcached
 		public object Get(string key, out bool success)
 		{
 			success = true;
-			// This read sits outside the try, so a server error here propagates instead of being
-			// reported through success.
-			var value = redis.GetBytes(key);
-			if (value == null)
-				return null;
 			try
 			{
+				var value = redis.GetBytes(key);
+				if (value == null)
+					return null;
 				var o = serializer.Deserialize(value);
 				return o;
 			}

@@ -1,5 +1,7 @@
 using System;
+using System.Collections;
 using System.Net;
+using System.Reflection;
 using System.Threading;
 using System.Transactions;
 using NUnit.Framework;
@@ -249,6 +251,83 @@ namespace memcached
 				cache.Get<string> (key, out success);
 				Assert.IsFalse(success, "Get");
 			}
+		}
+
+		[ Test ]
+		public void UndoesPersistedWritesWhenCommitFails ()
+		{
+			string key = DateTime.Now.Ticks.ToString();
+			ICacheAdvanced store = new MemCache ();
+			bool hit;
+			Assert.IsTrue(store.Set (key, "old"));
+
+			// the CAS write persists, then the write under a token never issued fails the commit
+			Assert.Throws<TransactionAbortedException> (() =>
+				{
+					using (TransactionScope scope = ReadCommitted ())
+					{
+						ICacheAdvanced cache = new TxCache (store);
+						cache.Set (key, cache.Get<string> (key).CAS, "new");
+						cache.Set (key + "missing", 1UL, "x");
+						scope.Complete ();
+					}
+				});
+			Assert.AreEqual("old", store.Get (key, out hit));
+		}
+
+		[ Test ]
+		public void CommitFailsWithoutCommitLock ()
+		{
+			string key = DateTime.Now.Ticks.ToString();
+			ICache store = new MemCache ();
+			ManualResetEvent held = new ManualResetEvent (false);
+			// another thread holds the machine's commit lock for longer than a commit waits for it
+			Thread holder = new Thread (() => DistMemCache.PerformCrossProcess (1000, Environment.MachineName, () => { held.Set (); Thread.Sleep (2000); }));
+			holder.Start ();
+			Assert.IsTrue(held.WaitOne (5000));
+
+			Assert.Throws<TransactionAbortedException> (() =>
+				{
+					using (TransactionScope scope = ReadCommitted ())
+					{
+						new TxCache (store).Set (key, "a");
+						scope.Complete ();
+					}
+				});
+			Assert.IsTrue(holder.Join (5000));
+		}
+
+		[ Test ]
+		public void ForgetsEndedTransactions ()
+		{
+			FieldInfo enlistments = typeof(TxCache).GetField ("_enlistments", BindingFlags.NonPublic | BindingFlags.Static);
+			Func<int> count = () => enlistments.GetValue (null) == null ? 0 : ((ICollection)enlistments.GetValue (null)).Count;
+			int before = count ();
+			string key = DateTime.Now.Ticks.ToString();
+			ICacheAdvanced store = new MemCache ();
+
+			// a commit that fails partway
+			try
+			{
+				using (TransactionScope scope = ReadCommitted ())
+				{
+					new TxCache (store).Set (key, 1UL, "x");
+					scope.Complete ();
+				}
+			}
+			catch (TransactionAbortedException) {}
+			Assert.AreEqual(before, count (), "failed commit");
+
+			// a rollback on another thread, as a timeout's
+			using (TransactionScope scope = ReadCommitted ())
+			{
+				new TxCache (store).Set (key, "x");
+				Transaction tx = Transaction.Current;
+				Thread rollback = new Thread (() => tx.Rollback ());
+				rollback.Start ();
+				Assert.IsTrue(rollback.Join (5000));
+			}
+			Assert.AreEqual(before, count (), "rollback on another thread");
 		}
 	}
 }

@@ -39,8 +39,10 @@ namespace memcached
 			// Assembly names are taken to contain a comma; without one, Substring gets -1 and
 			// throws.
 			int comma = args.Name.IndexOf (",");
-			string dllName = args.Name.Substring (0, comma) + ".dll";
-			Assembly asm = Assembly.LoadFrom (Path.Combine (Path.Combine (nunit, "lib"), dllName));
+			string dllName = Path.Combine (Path.Combine (nunit, "lib"), args.Name.Substring (0, comma) + ".dll");
+			// an assembly the folder doesn't hold is left to the usual lookup
+			if (!File.Exists (dllName)) return null;
+			Assembly asm = Assembly.LoadFrom (dllName);
 			Debug.Assert (asm.FullName == args.Name);
 			return asm;
 		}
@@ -402,6 +404,32 @@ namespace memcached
 		}
 
 		[ Test ]
+		public void ClearLocksKeepsHeldLock ()
+		{
+			string key = GetKey();
+			ReaderWriterLockSlim lockk = SyncMemCache.GetLockFor (key);
+			ManualResetEvent entered = new ManualResetEvent (false), cleared = new ManualResetEvent (false);
+			Exception exit = null;
+			// another thread holds the read lock while this one clears the table
+			Thread holder = new Thread (() =>
+				{
+					lockk.EnterReadLock ();
+					entered.Set ();
+					cleared.WaitOne (5000);
+					try { lockk.ExitReadLock (); } catch (Exception e) { exit = e; }
+				});
+			holder.Start ();
+			Assert.IsTrue (entered.WaitOne (5000));
+
+			SyncMemCache.ClearLocks ();
+			cleared.Set ();
+			Assert.IsTrue (holder.Join (5000));
+			Assert.IsNull (exit, "holder's exit");
+			Assert.AreSame (lockk, SyncMemCache.GetLockFor (key));
+			SyncMemCache.ClearLocks ();
+		}
+
+		[ Test ]
 		public void SyncMemCacheTest()
 		{
 			string key = GetKey();
@@ -494,6 +522,25 @@ namespace memcached
 		{
 			get { 
 				return 2000; 
+			}
+		}
+
+		[ Test ]
+		public void ServerErrorFailsGet ()
+		{
+			string key = GetKey();
+			// a list under the key makes the server refuse to read it as a string
+			using (StackExchange.Redis.ConnectionMultiplexer redis = StackExchange.Redis.ConnectionMultiplexer.Connect ("127.0.0.1:6379"))
+				redis.GetDatabase ().ListLeftPush (key, "a");
+
+			using (RedisCache cache = new RedisCache ())
+			{
+				bool success;
+				cache.Get<string> (key, out success);
+				Assert.IsFalse (success, "Get<T>");
+				Assert.IsNull (cache.Get (key, out success));
+				Assert.IsFalse (success, "Get");
+				cache.Remove (key);
 			}
 		}
 	}

@@ -50,11 +50,6 @@ namespace ServiceStack.Redis
 			db = connection.GetDatabase();
 		}
 
-		public long Exists(string key)
-		{
-			return Call(() => db.KeyExists(key) ? 1L : 0L);
-		}
-
 		public long Increment(string key, uint amount)
 		{
 			return Call(() => db.StringIncrement(key, amount));
@@ -83,6 +78,11 @@ namespace ServiceStack.Redis
 		/// <summary>
 		/// Stores only when the key is absent; true when stored.
 		/// </summary>
+		public bool Add<T>(string key, T value)
+		{
+			return Call(() => db.StringSet(key, ToValue(value), null, When.NotExists));
+		}
+
 		public bool Add<T>(string key, T value, TimeSpan expiresIn)
 		{
 			return Call(() => db.StringSet(key, ToValue(value), expiresIn, When.NotExists));

@@ -44,7 +44,7 @@ namespace memcached.Tx
 			// nothing usable is staged.
 			object temp = Temp.Get<T>(Key, out Success);
 			// A staged value equal to default(T) is treated as absent, so the store value wins.
-			if (!Success || temp == (object)default(T)) return Store.Get<T>(Key, out Success);
+			if (!Success || Equals(temp, default(T))) return Store.Get<T>(Key, out Success);
 			return (T)temp;
 		}
 	}

@@ -36,8 +36,8 @@ namespace memcached.Tx
 			bool success;
 			// Captures the value before overwriting so Rollback can restore it.
 			Original = Store.Get(Key, out success);
-			// If the key is absent from the store, nothing is written and Persist reports failure,
-			// which aborts the commit.
+			// If the store can't be read, nothing is written and Persist reports failure, which
+			// aborts the commit; a missing key reads as success with a null value.
 			if (success)
 			{
 				success = Store.Set(Key, Value);
@@ -114,11 +114,11 @@ namespace memcached.Tx
 
 		public override bool Rollback()
 		{
-			// Restores with the same mode as the write, so a CAS restore reuses the token taken
-			// before this transaction's own write.
+			// Restores with the same mode as the write; the token of a CAS write is stale after
+			// that write, so its restore is a plain Set.
 			return (Done && Original != null) ? (ValidFor > 0 ? Store.Set(Key, ValidFor, Original) :
 				ExpireAt > DateTime.MinValue ? Store.Set(Key, ExpireAt, Original) :
-				((ICacheAdvanced)Store).Set(Key, Cas, Original)) : true;
+				Store.Set(Key, Original)) : true;
 		}
 	}
 }

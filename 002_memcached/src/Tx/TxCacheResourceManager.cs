@@ -57,9 +57,13 @@ namespace memcached.Tx
 		{
 			Debug.Assert(ChangesMade);
 
+			// Removes this transaction's entry from the per-thread enlistment table so a later
+			// lookup does not reuse it, also when the commit fails.
+			cleanupAction(txId);
+
 			// The cross-process lock is named after the machine, so commits from all processes on
 			// one host are serialised.
-			DistMemCache.PerformCrossProcess(1000, id,
+			if (!DistMemCache.PerformCrossProcess(1000, id,
 				() =>
 				{
 					// Persist in enlistment order; the first failure throws and stops the loop,
@@ -72,13 +76,9 @@ namespace memcached.Tx
 						if (!op.Persist()) 
 							throw new ApplicationException(String.Format("Operation {0} failed to Commit.", op.Name));
 					}
-
-					// Removes this transaction's entry from the per-thread enlistment table so a
-					// later lookup does not reuse it.
-					cleanupAction(txId);
-					cleanupAction = null;
 				}
-				);
+				))
+				throw new ApplicationException("Timed out waiting for the commit lock.");
 
 			base.Commit();
 		}
@@ -87,7 +87,9 @@ namespace memcached.Tx
 		{
 			Debug.Assert(ChangesMade);
 
-			DistMemCache.PerformCrossProcess(1000, id,
+			cleanupAction(txId);
+
+			if (!DistMemCache.PerformCrossProcess(1000, id,
 				() =>
 				{
 					// Undo in reverse order so the earliest original value is the one that ends up
@@ -100,11 +102,9 @@ namespace memcached.Tx
 						if (!op.Rollback())
 							throw new ApplicationException(String.Format("Operation {0} failed to Rollback.", op.Name));
 					}
-
-					cleanupAction(txId);
-					cleanupAction = null;
 				}
-			);
+			))
+				throw new ApplicationException("Timed out waiting for the commit lock.");
 
 			base.Rollback();
 		}
