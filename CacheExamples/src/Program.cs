@@ -15,7 +15,7 @@ namespace CacheExamples
             #endif
 			
             bool result;
-			bool founded;
+			bool found;
 			object value = null;
 			Int64 llresult;
 			
@@ -27,10 +27,10 @@ namespace CacheExamples
 					
 					result = rc.Add("test", 100, "v1");
 					
-					value = rc.Get<string>("test", out founded);
+					value = rc.Get<string>("test", out found);
 					Debug.Assert("value".Equals(value));
 					
-					value = rc.Get<string>("test1", out founded);
+					value = rc.Get<string>("test1", out found);
 					Debug.Assert(value == null);
 					
 					result = rc.Remove("test");
@@ -68,9 +68,9 @@ namespace CacheExamples
 				{
 					result = nc.Set("test", "value");
 					result = nc.Add("test", 100, "v1");
-					value = nc.Get("test", out founded);
+					value = nc.Get("test", out found);
 					Debug.Assert("value".Equals(value));
-					value = nc.Get("test1", out founded);
+					value = nc.Get("test1", out found);
 					Debug.Assert(value == null);
 					result = nc.Remove("test");
 					Debug.Assert(result);

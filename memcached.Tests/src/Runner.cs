@@ -396,8 +396,8 @@ namespace memcached
 		{
 			string key = GetKey();
 			
-			ReaderWriterLockSlim lockk = SyncMemCache.GetLockFor (key);
-			Assert.IsTrue (lockk.CurrentReadCount == 0);
+			ReaderWriterLockSlim keyLock = SyncMemCache.GetLockFor (key);
+			Assert.IsTrue (keyLock.CurrentReadCount == 0);
 			// Locks are kept in a static table shared by every test; clearing it keeps this key's
 			// lock from leaking into later tests.
 			SyncMemCache.ClearLocks ();
@@ -407,16 +407,16 @@ namespace memcached
 		public void ClearLocksKeepsHeldLock ()
 		{
 			string key = GetKey();
-			ReaderWriterLockSlim lockk = SyncMemCache.GetLockFor (key);
+			ReaderWriterLockSlim keyLock = SyncMemCache.GetLockFor (key);
 			ManualResetEvent entered = new ManualResetEvent (false), cleared = new ManualResetEvent (false);
 			Exception exit = null;
 			// another thread holds the read lock while this one clears the table
 			Thread holder = new Thread (() =>
 				{
-					lockk.EnterReadLock ();
+					keyLock.EnterReadLock ();
 					entered.Set ();
 					cleared.WaitOne (5000);
-					try { lockk.ExitReadLock (); } catch (Exception e) { exit = e; }
+					try { keyLock.ExitReadLock (); } catch (Exception e) { exit = e; }
 				});
 			holder.Start ();
 			Assert.IsTrue (entered.WaitOne (5000));
@@ -425,7 +425,7 @@ namespace memcached
 			cleared.Set ();
 			Assert.IsTrue (holder.Join (5000));
 			Assert.IsNull (exit, "holder's exit");
-			Assert.AreSame (lockk, SyncMemCache.GetLockFor (key));
+			Assert.AreSame (keyLock, SyncMemCache.GetLockFor (key));
 			SyncMemCache.ClearLocks ();
 		}
 

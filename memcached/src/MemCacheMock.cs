@@ -147,10 +147,10 @@ namespace memcached
 
             lock ( d )
             {
-                ulong csas;
+                ulong storedCas;
 
                 // Fails for a missing key or when any write since the read changed the CAS.
-                if ( !this.cas.TryGetValue( key, out csas ) || csas != cas ) return false;
+                if ( !this.cas.TryGetValue( key, out storedCas ) || storedCas != cas ) return false;
 
                 d[key] = value;
                 // A successful CAS write clears any earlier expiry.

@@ -42,12 +42,12 @@ namespace memcached
 
 			// Reads the value with its CAS token so the write fails if another writer changed the
 			// key meanwhile.
-			var casVale = client.Get<T>(key);
-			if (casVale == null) throw new InvalidOperationException(string.Format("Key {0} does not exist in the cache.", key));
+			var casValue = client.Get<T>(key);
+			if (casValue == null) throw new InvalidOperationException(string.Format("Key {0} does not exist in the cache.", key));
 
-			var newValue = operation(casVale.Value);
+			var newValue = operation(casValue.Value);
 			// Returns false on a CAS mismatch; the operation is not retried.
-			return client.Set(key, casVale.CAS, newValue);
+			return client.Set(key, casValue.CAS, newValue);
 		}
 
 		public static bool Perform<T>(ICache c, string key, Func<T, T> operation)

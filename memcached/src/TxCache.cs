@@ -67,102 +67,102 @@ namespace memcached
 		{
 			if (!(real is ICacheAdvanced)) throw new NotSupportedException("Requires ICacheAdvanced store");
 
-			var enlisment = GetEnlistment();
+			var enlistment = GetEnlistment();
 			// Returns -1 when the transaction is no longer active.
-			if (enlisment == null) return -1;
+			if (enlistment == null) return -1;
 
-			var op = new Tx.IncrementOp((ICacheAdvanced)real, enlisment.Temporary, key, startAt);
-			return (long)enlisment.EnlistOperation(op);
+			var op = new Tx.IncrementOp((ICacheAdvanced)real, enlistment.Temporary, key, startAt);
+			return (long)enlistment.EnlistOperation(op);
 		}
 
 		public long Decrement(string key)
 		{
 			if (!(real is ICacheAdvanced)) throw new NotSupportedException("Requires ICacheAdvanced store");
 
-			var enlisment = GetEnlistment();
+			var enlistment = GetEnlistment();
 			// Returns 0 when the transaction is no longer active.
-			if (enlisment == null) return 0;
+			if (enlistment == null) return 0;
 
-			var op = new Tx.DecrementOp((ICacheAdvanced)real, enlisment.Temporary, key);
-			return (long)enlisment.EnlistOperation(op);
+			var op = new Tx.DecrementOp((ICacheAdvanced)real, enlistment.Temporary, key);
+			return (long)enlistment.EnlistOperation(op);
 		}
 
 		public bool Remove(string key)
 		{
-			var enlisment = GetEnlistment();
-			if (enlisment == null) return false;
+			var enlistment = GetEnlistment();
+			if (enlistment == null) return false;
 			
-			var op = new Tx.RemoveOp(real, enlisment.Temporary, key);
-			return (bool) enlisment.EnlistOperation(op);
+			var op = new Tx.RemoveOp(real, enlistment.Temporary, key);
+			return (bool) enlistment.EnlistOperation(op);
 		}
 
 		public bool Set(string key, object value)
 		{
-			var enlisment = GetEnlistment();
-			if (enlisment == null) return false;
+			var enlistment = GetEnlistment();
+			if (enlistment == null) return false;
 
-			var op = new Tx.SetOp(real, enlisment.Temporary, key, value);
-			return (bool) enlisment.EnlistOperation(op);
+			var op = new Tx.SetOp(real, enlistment.Temporary, key, value);
+			return (bool) enlistment.EnlistOperation(op);
 		}
 
 		public bool Set(string key, int validFor, object value)
 		{
-			var enlisment = GetEnlistment();
-			if (enlisment == null) return false;
+			var enlistment = GetEnlistment();
+			if (enlistment == null) return false;
 
-			var op = new Tx.SetExOp(real, enlisment.Temporary, key, value, validFor);
-			return (bool)enlisment.EnlistOperation(op);
+			var op = new Tx.SetExOp(real, enlistment.Temporary, key, value, validFor);
+			return (bool)enlistment.EnlistOperation(op);
 		}
 
 		public bool Set(string key, DateTime expireAt, object value)
 		{
-			var enlisment = GetEnlistment();
-			if (enlisment == null) return false;
+			var enlistment = GetEnlistment();
+			if (enlistment == null) return false;
 
-			var op = new Tx.SetExOp(real, enlisment.Temporary, key, value, expireAt);
-			return (bool)enlisment.EnlistOperation(op);
+			var op = new Tx.SetExOp(real, enlistment.Temporary, key, value, expireAt);
+			return (bool)enlistment.EnlistOperation(op);
 		}
 
 		public bool Set(string key, ulong cas, object value)
 		{
 			if (!(real is ICacheAdvanced)) throw new NotSupportedException("Requires ICacheAdvanced store");
 
-			var enlisment = GetEnlistment();
-			if (enlisment == null) return false;
+			var enlistment = GetEnlistment();
+			if (enlistment == null) return false;
 
-			var op = new Tx.SetExOp(real, enlisment.Temporary, key, value, cas);
-			return (bool)enlisment.EnlistOperation(op);
+			var op = new Tx.SetExOp(real, enlistment.Temporary, key, value, cas);
+			return (bool)enlistment.EnlistOperation(op);
 		}
 
 		public bool Add(string key, int validFor, object value)
 		{
-			var enlisment = GetEnlistment();
-			if (enlisment == null) return false;
+			var enlistment = GetEnlistment();
+			if (enlistment == null) return false;
 
-			var op = new Tx.AddOp(real, enlisment.Temporary, key, value, validFor);
-			return (bool)enlisment.EnlistOperation(op);
+			var op = new Tx.AddOp(real, enlistment.Temporary, key, value, validFor);
+			return (bool)enlistment.EnlistOperation(op);
 		}
 
 		public bool Add(string key, DateTime expireAt, object value)
 		{
-			var enlisment = GetEnlistment();
-			if (enlisment == null) return false;
+			var enlistment = GetEnlistment();
+			if (enlistment == null) return false;
 
-			var op = new Tx.AddOp(real, enlisment.Temporary, key, value, expireAt);
-			return (bool)enlisment.EnlistOperation(op);
+			var op = new Tx.AddOp(real, enlistment.Temporary, key, value, expireAt);
+			return (bool)enlistment.EnlistOperation(op);
 		}
 
 		public T Get<T>(string key, out bool success)
 		{
-			var enlisment = GetEnlistment();
-			if (enlisment == null)
+			var enlistment = GetEnlistment();
+			if (enlistment == null)
 			{
 				success = false;
 				return default(T);
 			}
 
-			var op = new Tx.GetOp<T>(real, enlisment.Temporary, key);
-			var res = enlisment.EnlistOperation(op);
+			var op = new Tx.GetOp<T>(real, enlistment.Temporary, key);
+			var res = enlistment.EnlistOperation(op);
 
 			success = op.Success;
 			// A value of another type is returned as default(T), though success may still be true.
@@ -172,16 +172,16 @@ namespace memcached
 
 		public object Get(string key, out bool success)
 		{
-			var enlisment = GetEnlistment();
-			if (enlisment == null)
+			var enlistment = GetEnlistment();
+			if (enlistment == null)
 			{
 				success = false;
 				// Returns the boxed false, not null, when the transaction is inactive.
 				return false;
 			}
 
-			var op = new Tx.GetOp(real, enlisment.Temporary, key);
-			var res = enlisment.EnlistOperation(op);
+			var op = new Tx.GetOp(real, enlistment.Temporary, key);
+			var res = enlistment.EnlistOperation(op);
 
 			success = op.Success;
 			return res;
@@ -191,11 +191,11 @@ namespace memcached
 		{
 			if (!(real is ICacheAdvanced)) throw new NotSupportedException("Requires ICacheAdvanced store");
 
-			var enlisment = GetEnlistment();
-			if (enlisment == null) return null;
+			var enlistment = GetEnlistment();
+			if (enlistment == null) return null;
 			
-			var op = new Tx.GetCasOp<T>((ICacheAdvanced)real, enlisment.Temporary, key);
-			return enlisment.EnlistOperation(op) as CasValue<T>;
+			var op = new Tx.GetCasOp<T>((ICacheAdvanced)real, enlistment.Temporary, key);
+			return enlistment.EnlistOperation(op) as CasValue<T>;
 		}
 	}
 }
