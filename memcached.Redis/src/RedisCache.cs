@@ -224,8 +224,7 @@ namespace memcached
 				var value = redis.GetBytes(key);
 				if (value == null)
 					return null;
-				var o = serializer.Deserialize(value);
-				return o;
+				return serializer.Deserialize(value);
 			}
 			catch (RedisException e)
 			{

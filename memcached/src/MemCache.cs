@@ -126,9 +126,7 @@ namespace memcached
             if ( client == null ) Initialize();
 
             // The result is returned unchanged, including any failure value.
-            long r = client.Decrement( key, 1 );
-
-            return r;
+            return client.Decrement( key, 1 );
         }
 
 
@@ -224,8 +222,7 @@ namespace memcached
 
             try
             {
-                Object o = client.Get( key, out success );
-                return o;
+                return client.Get( key, out success );
             }
             catch ( Enyim.Caching.Memcached.MemcachedClientException x )
             {

@@ -28,7 +28,7 @@ namespace memcached
         public bool Remove(string key)
         {
             // The removed item is ignored, so this reports true whether or not the key existed.
-            object res = c.Remove(key);
+            c.Remove(key);
 
             return true;
         }
@@ -84,7 +84,7 @@ namespace memcached
             {
                 // Add, unlike Insert, does not replace an existing item; a failure here is
                 // reported as false like any other storage failure.
-                object obj = c.Add(key, value, null, DateTime.Now.AddSeconds(validFor), Cache.NoSlidingExpiration, CacheItemPriority.AboveNormal);
+                c.Add(key, value, null, DateTime.Now.AddSeconds(validFor), Cache.NoSlidingExpiration, CacheItemPriority.AboveNormal);
                 return true;
             }
             catch (OperationFailedException e)
@@ -98,7 +98,7 @@ namespace memcached
         {
             try
             {
-                object obj = c.Add(key, value, null, expireAt, Cache.NoSlidingExpiration, CacheItemPriority.AboveNormal);
+                c.Add(key, value, null, expireAt, Cache.NoSlidingExpiration, CacheItemPriority.AboveNormal);
                 return true;
             }
             catch (OperationFailedException e)

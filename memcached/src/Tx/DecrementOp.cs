@@ -56,7 +56,7 @@ namespace memcached.Tx
             // string, or removes the key when none was read.
             return Done ?
                 Original.HasValue
-                    ? this.Store.Set(this.Key, (object)Original.Value.ToString())
+                    ? this.Store.Set(this.Key, Original.Value.ToString())
                     : this.Store.Remove(this.Key)
                 : true;
         }

@@ -11,7 +11,7 @@ namespace memcached.Tx
 
         public override string Name
         {
-            get { return "GetCas:" + base.Key; }
+            get { return "GetCas:" + Key; }
         }
 
         public override object Execute()

@@ -45,7 +45,7 @@ namespace memcached.Tx
 			object temp = Temp.Get<T>(Key, out Success);
 			// A staged value equal to default(T) is treated as absent, so the store value wins.
 			if (!Success || Equals(temp, default(T))) return Store.Get<T>(Key, out Success);
-			return (T)temp;
+			return temp;
 		}
 	}
 

@@ -11,7 +11,7 @@ namespace memcached.Tx
 	internal sealed class TxCacheResourceManager : BaseResourceManager
 	{
 		/// <summary>
-		/// Not read by the code shown; Commit and Rollback pass a literal 1000 as the lock timeout.
+		/// Milliseconds that Commit and Rollback wait for the machine-wide commit lock.
 		/// </summary>
 		public static int DefaultSyncTimeout = 1000;
 
@@ -63,7 +63,7 @@ namespace memcached.Tx
 
 			// The cross-process lock is named after the machine, so commits from all processes on
 			// one host are serialised.
-			if (!DistMemCache.PerformCrossProcess(1000, id,
+			if (!DistMemCache.PerformCrossProcess(DefaultSyncTimeout, id,
 				() =>
 				{
 					// Persist in enlistment order; the first failure throws and stops the loop,
@@ -89,7 +89,7 @@ namespace memcached.Tx
 
 			cleanupAction(txId);
 
-			if (!DistMemCache.PerformCrossProcess(1000, id,
+			if (!DistMemCache.PerformCrossProcess(DefaultSyncTimeout, id,
 				() =>
 				{
 					// Undo in reverse order so the earliest original value is the one that ends up
